@@ -1,6 +1,5 @@
 using System;
 
-using BELROREL.DICOMSDK.Utilities;
 namespace BELROREL.DICOMSDK.ImageLoaders
 {
     /// <summary>
