@@ -22,12 +22,15 @@ loader.BindNotifyHWND(1);
 loader.BindWindowHWND(2);
 loader.LoadByStudy("example", args[0]);
 
-// The load runs on the loader's worker thread: wait until its log has stopped growing.
-for (long seen = -1, size = start; size == start || size != seen; Thread.Sleep(300))
+// The load runs on the loader's worker thread: wait until it has written to the log and stopped.
+long size = start, seen;
+do
 {
     seen = size;
+    Thread.Sleep(300);
     size = File.Exists(log) ? new FileInfo(log).Length : 0;
 }
+while (size == start || size != seen);
 
 using (var reader = new StreamReader(log))
 {
