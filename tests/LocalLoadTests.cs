@@ -1,5 +1,5 @@
 using System;
-using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using BELROREL.DICOMSDK.ImageLoaders.FlyArchive;
 using BELROREL.DICOMSDK.ImageLoaders.LocalPPACS;
@@ -10,12 +10,12 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Tests
     /// <summary>Loads from the local mini-archive and from the archive, as a viewer makes them.</summary>
     public class LocalLoadTests : IDisposable
     {
-        private readonly string[] _images;
+        private readonly Dictionary<string, string[]> _images;
 
         public LocalLoadTests()
         {
             TestData.NewDataFolder();
-            _images = TestData.MakeStore("LocalPPACS").Zip(TestData.MakeStore("FlyArchive"), (a, b) => a + "|" + b).ToArray();
+            _images = new[] { "LocalPPACS", "FlyArchive" }.ToDictionary(store => store, TestData.MakeStore);
         }
 
         public void Dispose()
@@ -26,7 +26,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Tests
 
         private class Source
         {
-            public string Log, Store;
+            public string Log;
             public Func<IImageLoaderControler> NewLoader;
             public Action Prepare, Quit;
         }
@@ -37,15 +37,14 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Tests
             {
                 var server = new LocalPPACSLoadServer();
                 server.SetLogFileName();
-                return new Source { Log = "Load.LocalPPACS.Log", Store = name, NewLoader = () => new LocalPPACSLoader(), Prepare = server.Prepare, Quit = server.Quit };
+                return new Source { Log = "Load.LocalPPACS.Log", NewLoader = () => new LocalPPACSLoader(), Prepare = server.Prepare, Quit = server.Quit };
             }
             var archive = new FlyArchiveLoadServer();
             archive.SetLogFileName();
-            return new Source { Log = "FlyArchiveLoadServer.Log", Store = name, NewLoader = () => new FlyArchiveLoader(), Prepare = archive.Prepare, Quit = archive.Quit };
+            return new Source { Log = "FlyArchiveLoadServer.Log", NewLoader = () => new FlyArchiveLoader(), Prepare = archive.Prepare, Quit = archive.Quit };
         }
 
-        private string[] Files(string store, params int[] images) =>
-            images.Select(i => _images[i - 1].Split('|')[store == "LocalPPACS" ? 0 : 1]).ToArray();
+        private string[] Files(string store, params int[] images) => images.Select(i => _images[store][i - 1]).ToArray();
 
         [Theory]
         [InlineData("LocalPPACS")]
