@@ -60,8 +60,8 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
 
         public void CancelLoad()
         {
-            // Unlike the local loader, the ID is not reset here, so Dispose after CancelLoad
-            // cancels the same ID again.
+            // As in the local loader, the ID is reset here, so Dispose after CancelLoad does
+            // nothing more.
             if (this._lastTransactionID > 0)
             {
                 // The shared queue is released first, dropping queued work from every DICOMLoader
@@ -71,6 +71,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
 
                 BELROREL.LoadFileToViewer.LoadFromDicom.CancelLoad(this._lastTransactionID);
                 TraceOut("LoadFromDicom.CancelLoad(TransactionID:" + this._lastTransactionID + ");");
+                this._lastTransactionID = 0;
             }
         }
 

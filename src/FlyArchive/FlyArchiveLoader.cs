@@ -38,8 +38,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.FlyArchive
 
         public void CancelLoad()
         {
-            // The ID is not cleared after cancelling, so a repeated call cancels the same ID
-            // again.
+            // The ID is cleared after cancelling, so a repeated call does nothing.
             if (this._lastTransactionID > 0)
             {
                 // Releases the shared queue of every archive loader before cancelling this one's
@@ -48,6 +47,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.FlyArchive
                 TraceOut("LoadFromFlyArchive.ReleaseQueue();");
                 BELROREL.LoadFileToViewer.LoadFromFlyArchive.CancelLoad(this._lastTransactionID);
                 TraceOut("LoadFromFlyArchive.CancelLoad(TransactionID:" + this._lastTransactionID + ");");
+                this._lastTransactionID = 0;
             }
         }
 

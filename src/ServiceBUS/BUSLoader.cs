@@ -119,10 +119,11 @@ namespace BELROREL.DICOMSDK.ImageLoaders.ServiceBUS
         {
             if (this._lastTransactionID > 0)
             {
-                // The shared queue is released first; the ID is kept, so a repeat call cancels it
-                // again.
+                // The shared queue is released first; the ID is then cleared, so a repeat call
+                // does nothing.
                 BELROREL.LoadFileToViewer.LoadFromBUS.ReleaseQueue();
                 BELROREL.LoadFileToViewer.LoadFromBUS.CancelLoad(this._lastTransactionID);
+                this._lastTransactionID = 0;
             }
         }
 
