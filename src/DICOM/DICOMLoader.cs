@@ -108,14 +108,14 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
         private void LoadByImage(string busid, string appID, string sopInstanceUID)
         {
             // A new client per request means a change from ConnectTo takes effect on the next
-            // load.
-            BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom();
-            dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
-            TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
-            dicomLoader.LoadByImage(this.GetLastTransactionID(), sopInstanceUID);
-            // Disposed straight after the request is issued; cancelling relies on the static
-            // CancelLoad with the transaction ID, not on this instance.
-            dicomLoader.Dispose();
+            // load. It is disposed once the request is issued, or when issuing it throws;
+            // cancelling relies on the static CancelLoad with the transaction ID, not on it.
+            using (BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom())
+            {
+                dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
+                TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
+                dicomLoader.LoadByImage(this.GetLastTransactionID(), sopInstanceUID);
+            }
             TraceOut("LoadByImage(TransactionID:" + this._lastTransactionID + ", sopInstanceUID:" + sopInstanceUID + ");");
         }
 
@@ -126,11 +126,12 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
 
         private void LoadByPatient(string busid, string appID, string patientID)
         {
-            BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom();
-            dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
-            TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
-            dicomLoader.LoadByPatient(this.GetLastTransactionID(), patientID);
-            dicomLoader.Dispose();
+            using (BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom())
+            {
+                dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
+                TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
+                dicomLoader.LoadByPatient(this.GetLastTransactionID(), patientID);
+            }
             TraceOut("LoadByPatient(TransactionID:" + this._lastTransactionID + ", patientID:" + patientID + ");");
         }
 
@@ -141,11 +142,12 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
 
         private void LoadBySeries(string busid, string appID, string seriesInstanceUID)
         {
-            BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom();
-            dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
-            TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
-            dicomLoader.LoadBySeries(this.GetLastTransactionID(), seriesInstanceUID);
-            dicomLoader.Dispose();
+            using (BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom())
+            {
+                dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
+                TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
+                dicomLoader.LoadBySeries(this.GetLastTransactionID(), seriesInstanceUID);
+            }
             TraceOut("LoadBySeries(TransactionID:" + this._lastTransactionID + ", seriesInstanceUID:" + seriesInstanceUID + ");");
         }
 
@@ -156,11 +158,12 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
 
         private void LoadByStudy(string busid, string appID, string studyInstanceUID)
         {
-            BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom();
-            dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
-            TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
-            dicomLoader.LoadByStudy(this.GetLastTransactionID(), studyInstanceUID);
-            dicomLoader.Dispose();
+            using (BELROREL.LoadFileToViewer.LoadFromDicom dicomLoader = new BELROREL.LoadFileToViewer.LoadFromDicom())
+            {
+                dicomLoader.ConnectTo(this._ipAddress, this._port, this._callingAE, this._calledAE);
+                TraceOut("ConnectTo(IPAddress:" + _ipAddress + ",Port:" + _port + ",CallingAE:" + _callingAE + ",CalledAE:" + _calledAE + ");");
+                dicomLoader.LoadByStudy(this.GetLastTransactionID(), studyInstanceUID);
+            }
             TraceOut("LoadByStudy(TransactionID:" + this._lastTransactionID + ", studyInstanceUID:" + studyInstanceUID + ");");
         }
 
