@@ -11,10 +11,9 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Prefetch
     public class PrefetchServer
     {
         /// <summary>
-        /// callingAETitle is sent as the called AE; the calling AE is always the local store's AE
-        /// title.
+        /// The calling AE is always the local store's AE title.
         /// </summary>
-        public void Prefetch(string ip, string port, string callingAETitle, string studyUID)
+        public void Prefetch(string ip, string port, string calledAETitle, string studyUID)
         {
             //四个参数依次是 PACS服务器IPAddress、PACS服务器端口、PACS服务器的AETitle、申请预取的StudyUID
             ServiceBusMessage.FastMessageEncoder encoder = new ServiceBusMessage.FastMessageEncoder();
@@ -23,7 +22,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Prefetch
             encoder["IPAddress"] = ip;
             encoder["TCPPort"] = port;
             encoder["CallingAETitle"] = ImageManager.LocalPPACSConfig.Instance.AETitle;
-            encoder["CalledAETitle"] = callingAETitle;
+            encoder["CalledAETitle"] = calledAETitle;
             String requestString = encoder.ToString();
             // The request goes to a fixed target, command and code; nothing here waits for a reply
             // or checks the outcome.
@@ -34,7 +33,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Prefetch
         /// Same request as Prefetch with descriptive study fields added; these are passed as given,
         /// including null or empty.
         /// </summary>
-        public void PrefetchEx(string ip, string port, string callingAETitle, string studyUID, string patientName, string accessionnumber, string studydate, string studytime, string studyid, string modality)
+        public void PrefetchEx(string ip, string port, string calledAETitle, string studyUID, string patientName, string accessionnumber, string studydate, string studytime, string studyid, string modality)
         {
             //前四个参数依次是 PACS服务器IPAddress、PACS服务器端口、PACS服务器的AETitle、申请预取的StudyUID
             ServiceBusMessage.FastMessageEncoder encoder = new ServiceBusMessage.FastMessageEncoder();
@@ -43,7 +42,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.Prefetch
             encoder["IPAddress"] = ip;
             encoder["TCPPort"] = port;
             encoder["CallingAETitle"] = ImageManager.LocalPPACSConfig.Instance.AETitle;
-            encoder["CalledAETitle"] = callingAETitle;
+            encoder["CalledAETitle"] = calledAETitle;
             encoder["PatientName"] = patientName;
             encoder["AccessionNumber"] = accessionnumber;
             encoder["StudyDate"] = studydate;
