@@ -172,7 +172,7 @@ namespace BELROREL.DICOMSDK.ImageLoaders.DICOM
         /// </summary>
         private int GetLastTransactionID()
         {
-            this._lastTransactionID = BELROREL.DICOMSDK.ImageLoaders.CommonTools.TransactionID;
+            this._lastTransactionID = CommonTools.TransactionID;
             return this._lastTransactionID;
         }
 
